@@ -835,7 +835,7 @@ public static class Ext
     }
 
     // ---------------------------------------------------------------- JSON merges
-    private static string J(string s)
+    internal static string J(string s)
     {
         if (s == null) return "null";
         var sb = new StringBuilder("\"");
@@ -854,7 +854,7 @@ public static class Ext
     /// Negative values mean "not measured" (the results start at -1), so they are written as null,
     /// the same as NaN and infinity.
     /// </summary>
-    private static string Nn(double d) { return d < 0 || double.IsNaN(d) || double.IsInfinity(d) ? "null" : d.ToString("0.##", IC); }
+    internal static string Nn(double d) { return d < 0 || double.IsNaN(d) || double.IsInfinity(d) ? "null" : d.ToString("0.##", IC); }
 
     public static string CbJson(CbResult r)
     {
