@@ -569,6 +569,7 @@ public static class Ext
         var smiLines = new List<string>();
         var clock = new Clock();
         bool hasClock = false;
+        var utilRun = true;
 
         try
         {
@@ -620,7 +621,6 @@ public static class Ext
 
             // GPU 3D-terheltseg teljesitmenyszamlalokkal
             var util = new List<float>();
-            var utilRun = true;
             var thU = new Thread(delegate ()
             {
                 try
@@ -635,6 +635,7 @@ public static class Ext
                         // benchmark starts.
                         if (tick % 5 == 0)
                         {
+                            foreach (var c in insts) c.Dispose();
                             insts.Clear();
                             foreach (var nm in cat.GetInstanceNames())
                                 if (nm.IndexOf("engtype_3D", StringComparison.OrdinalIgnoreCase) >= 0)
@@ -805,9 +806,11 @@ public static class Ext
         }
         finally
         {
-            // nvidia-smi loops with "-l 1" until it is killed, so it is stopped here even after an
-            // exception.
+            // nvidia-smi loops with "-l 1" until it is killed, and the GPU load and clock sampling
+            // threads until told to stop, so they are stopped here even after an exception.
             try { if (smi != null && !smi.HasExited) smi.Kill(); } catch { }
+            utilRun = false;
+            clock.Stop();
             try
             {
                 if (preferApplied)

@@ -297,66 +297,66 @@ public static class MB
     {
         var buf = new byte[8 * 1024 * 1024];
         new Random(1).NextBytes(buf);
-        var sw = Stopwatch.StartNew();
-        using (var fs = new FileStream(path, FileMode.Create, FileAccess.Write, FileShare.None, 1024 * 1024, FileOptions.WriteThrough))
-        {
-            // Writes mb / 8 full 8 MB blocks, so mb below 8 writes nothing and any remainder of mb
-            // not divisible by 8 is dropped, while the rate below still divides by the full mb.
-            for (int i = 0; i < mb / 8; i++) fs.Write(buf, 0, buf.Length);
-            fs.Flush(true);
-        }
-        double write = mb / sw.Elapsed.TotalSeconds;
-        sw.Restart();
-        long sum = 0;
         try
         {
-            // Unbuffered reads need sector-aligned sizes and buffers; if opening or reading fails,
-            // the catch restarts the timer and times a plain sequential read instead.
-            using (var fs = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.None, 1024 * 1024, NoBuffering))
+            var sw = Stopwatch.StartNew();
+            using (var fs = new FileStream(path, FileMode.Create, FileAccess.Write, FileShare.None, 1024 * 1024, FileOptions.WriteThrough))
             {
-                int n;
-                while ((n = fs.Read(buf, 0, buf.Length)) > 0) sum += buf[0];
+                // Writes mb MB in 8 MB blocks, the last one shorter when mb is not divisible by 8.
+                for (int i = 0; i < mb; i += 8) fs.Write(buf, 0, Math.Min(8, mb - i) * 1024 * 1024);
+                fs.Flush(true);
             }
-        }
-        catch
-        {
-            // puffereletlen olvasas nem sikerult: szekvencialis olvasas
+            double write = mb / sw.Elapsed.TotalSeconds;
             sw.Restart();
-            using (var fs = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.None, 1024 * 1024, FileOptions.SequentialScan))
+            long sum = 0;
+            try
             {
-                int n;
-                while ((n = fs.Read(buf, 0, buf.Length)) > 0) sum += buf[0];
-            }
-        }
-        double read = mb / sw.Elapsed.TotalSeconds;
-        double iops = 0;
-        try
-        {
-            var blk = new byte[4096];
-            var rnd = new Random(5);
-            long blocks = mb * 256L;
-            using (var fs = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.None, 4096, NoBuffering))
-            {
-                sw.Restart();
-                int count = 0;
-                while (sw.ElapsedMilliseconds < 3000)
+                // Unbuffered reads need sector-aligned sizes and buffers; if opening or reading fails,
+                // the catch restarts the timer and times a plain sequential read instead.
+                using (var fs = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.None, 1024 * 1024, NoBuffering))
                 {
-                    // Picks a random 4 KB block index in [0, blocks) and turns it into a byte
-                    // offset, so every read is 4096-aligned, which unbuffered reads require. With
-                    // mb = 512, blocks = 131072 and the offset is at most 536866816.
-                    fs.Position = (long)(rnd.NextDouble() * blocks) * 4096;
-                    fs.Read(blk, 0, 4096);
-                    count++;
+                    int n;
+                    while ((n = fs.Read(buf, 0, buf.Length)) > 0) sum += buf[0];
                 }
-                iops = count / sw.Elapsed.TotalSeconds;
             }
+            catch
+            {
+                // puffereletlen olvasas nem sikerult: szekvencialis olvasas
+                sw.Restart();
+                using (var fs = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.None, 1024 * 1024, FileOptions.SequentialScan))
+                {
+                    int n;
+                    while ((n = fs.Read(buf, 0, buf.Length)) > 0) sum += buf[0];
+                }
+            }
+            double read = mb / sw.Elapsed.TotalSeconds;
+            double iops = 0;
+            try
+            {
+                var blk = new byte[4096];
+                var rnd = new Random(5);
+                long blocks = mb * 256L;
+                using (var fs = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.None, 4096, NoBuffering))
+                {
+                    sw.Restart();
+                    int count = 0;
+                    while (sw.ElapsedMilliseconds < 3000)
+                    {
+                        // Picks a random 4 KB block index in [0, blocks) and turns it into a byte
+                        // offset, so every read is 4096-aligned, which unbuffered reads require. With
+                        // mb = 512, blocks = 131072 and the offset is at most 536866816.
+                        fs.Position = (long)(rnd.NextDouble() * blocks) * 4096;
+                        fs.Read(blk, 0, 4096);
+                        count++;
+                    }
+                    iops = count / sw.Elapsed.TotalSeconds;
+                }
+            }
+            catch { }
+            // The fourth element is the byte checksum from the read loops, returned as a double.
+            return new double[] { write, read, iops, sum };
         }
-        catch { }
-        // The file is deleted only after the random-read phase; an exception from the write or the
-        // fallback read escapes before this line and leaves the file behind.
-        File.Delete(path);
-        // The fourth element is the byte checksum from the read loops, returned as a double.
-        return new double[] { write, read, iops, sum };
+        finally { File.Delete(path); } // a fajl hiba eseten sem marad a lemezen
     }
 
     public static readonly string[] PatNames = { "0x00", "0xFF", "0xAA", "0x55", "cim-fuggo", "veletlen", "vandorlo 1-es" };
@@ -429,9 +429,9 @@ public static class GL
         IntPtr hwnd = IntPtr.Zero, dc = IntPtr.Zero, rc = IntPtr.Zero;
         try
         {
-            // Kept in a static field so the delegate handed to native code as the window procedure
-            // stays reachable for as long as the window lives.
-            keep = DefWindowProc; // a delegate-es valtozo nem lehet szemetteleve, amig kell
+            // Made once and kept in a static field: the class is registered on the first call only,
+            // so later calls must hand on the same delegate, which then stays reachable for good.
+            if (keep == null) keep = DefWindowProc; // a delegate-es valtozo nem lehet szemetteleve, amig kell
             var wc = new WNDCLASSEX { cbSize = (uint)Marshal.SizeOf(typeof(WNDCLASSEX)), style = 0x3 | 0x20 /* CS_HREDRAW|VREDRAW|OWNDC */,
                 lpfnWndProc = keep, hInstance = GetModuleHandle(IntPtr.Zero), lpszClassName = "TornelixGlBench" };
             RegisterClassEx(ref wc);
