@@ -64,7 +64,7 @@ public static class MB
     }
 
     /// <summary>Minden logikai magon egyszerre, alacsony prioritassal, sec mp-ig; 5 mp-enkent visszajelzi az osszteljesitmenyt.</summary>
-    public static List <double> Stress(int sec, Action<int, double> progress)
+    public static List<double> Stress(int sec, Action<int, double> progress)
     {
         int thr = Environment.ProcessorCount;
         long total = 0; bool run = true;
@@ -85,7 +85,7 @@ public static class MB
             pool[i].Priority = ThreadPriority.BelowNormal;
             pool[i].Start();
         }
-        var norm = new List<double>();
+        var rates = new List<double>();
         var sw = Stopwatch.StartNew();
         long last = 0; double lastMs = 0;
         // Samples are taken only at multiples of 5 s; if sec is below 5 the workers are stopped at
@@ -94,19 +94,19 @@ public static class MB
         {
             while (sw.Elapsed.TotalSeconds < m)
             {
-                System.Threading.Thread.Sleep(50);
+                Thread.Sleep(50);
             }
             long nowt = Interlocked.Read(ref total);
             double nowms = sw.Elapsed.TotalMilliseconds;
             // Throughput over just the last 5-second window, in millions of Work steps per second,
             // measured against the actual elapsed time rather than a nominal 5 s.
             double v = (nowt - last) / (nowms - lastMs) / 1000.0;
-            norm.Add(v); last = nowt; lastMs = nowms;
+            rates.Add(v); last = nowt; lastMs = nowms;
             progress.Invoke(m, v);
         }
         Volatile.Write(ref run, false);
         foreach (var t in pool) t.Join();
-        return norm;
+        return rates;
     }
 
     /// <summary>Rovid SHA-256 sebesseg (MB/mp, 1 mag).</summary>
@@ -114,7 +114,7 @@ public static class MB
     {
         // A 16 MB buffer with fixed-seed random contents, so every run hashes the same data.
         var buf = new byte[16 * 1024 * 1024];
-        (new Random(3)).NextBytes(buf);
+        new Random(3).NextBytes(buf);
         using (var hash = SHA256.Create())
         {
             var sw = Stopwatch.StartNew();
@@ -146,12 +146,12 @@ public static class MB
                 long ops = 0;
                 while (sw.ElapsedMilliseconds < ms)
                 {
-                    for (int i2 = 0; i2 < n; i2++)
+                    for (int row = 0; row < n; row++)
                     {
-                        int ro = i2 * n;
+                        int ro = row * n;
                         // The row is cleared before each pass, because the loop below accumulates
                         // into c.
-                        for (int ll = 0; ll < n; ll++) c[ro + ll] = 0;
+                        for (int j = 0; j < n; j++) c[ro + j] = 0;
                         for (int k = 0; k < n; k++)
                         {
                             double av = a[ro + k];
@@ -181,7 +181,7 @@ public static class MB
         // Touches one element every 4 KB, so the pages are committed before timing starts.
         for (int i = 0; i < len; i += 512) a[i] = i;
         Array.Copy(a, b, len);
-        double config = 0;
+        double best = 0;
         for (int round = 0; round < 5; round++)
         {
             var sw = Stopwatch.StartNew();
@@ -189,10 +189,10 @@ public static class MB
             // Each round does 8 copies of 8*len bytes, and each copy counts once for reading and
             // once for writing, which gives 16 × 8 × len bytes. With mb = 256 that is 4 GiB moved
             // per round.
-            double mbs = (8.0 * len) * 16 / sw.Elapsed.TotalSeconds / 1e9;
-            if (mbs > config) config = mbs;
+            double gbs = (8.0 * len) * 16 / sw.Elapsed.TotalSeconds / 1e9;
+            if (gbs > best) best = gbs;
         }
-        return config;
+        return best;
     }
 
     public static double MemBwMT(int mbPerThread)
@@ -202,15 +202,15 @@ public static class MB
         int len = mbPerThread * 1024 * 1024 / 8;
         double[][] a = new double[thr][], b = new double[thr][];
         for (int i = 0; i < thr; i++) { a[i] = new double[len]; b[i] = new double[len]; }
-        double config = 0;
+        double best = 0;
         for (int round = 0; round < 4; round++)
         {
             var sw = Stopwatch.StartNew();
             Parallel.For(0, thr, t => { for (int r = 0; r < 4; r++) { Array.Copy(a[t], b[t], len); Array.Copy(b[t], a[t], len); } });
-            double mbs = (8.0 * len) * 16 * thr / sw.Elapsed.TotalSeconds / 1e9;
-            if (mbs > config) config = mbs;
+            double gbs = (8.0 * len) * 16 * thr / sw.Elapsed.TotalSeconds / 1e9;
+            if (gbs > best) best = gbs;
         }
-        return config;
+        return best;
     }
 
     public static double LatencyNs()
@@ -224,19 +224,19 @@ public static class MB
         for (int v = len - 1; v > 0; v--)
         {
             int idx = rnd.Next(v);
-            int tmp2 = p[v]; p[v] = p[idx]; p[idx] = tmp2;
+            int tmp = p[v]; p[v] = p[idx]; p[idx] = tmp;
         }
         // bemelegites
-        int idx2 = 0;
+        int cur = 0;
         // This warm-up pass brings the chain into cache and TLB before timing starts.
-        for (int i = 0; i < 1000000; i++) idx2 = p[idx2];
+        for (int i = 0; i < 1000000; i++) cur = p[cur];
         const int h = 20000000;
         var sw = Stopwatch.StartNew();
-        for (int i = 0; i < h; i++) idx2 = p[idx2];
+        for (int i = 0; i < h; i++) cur = p[cur];
         double ns = sw.Elapsed.TotalMilliseconds * 1e6 / h;
         // Indices are never negative, so this always returns ns; the check only keeps the chase
         // loop from being optimised away.
-        return idx2 >= 0 ? ns : -1; // az eredmeny felhasznalasa, hogy a lanc ne essen ki
+        return cur >= 0 ? ns : -1; // az eredmeny felhasznalasa, hogy a lanc ne essen ki
     }
 
     /// <summary>Memoriateszt mintak: a k. minta i. eleme (5: xorshift, 6: vandorlo 1-es).</summary>
