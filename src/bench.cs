@@ -367,7 +367,6 @@ public static class MB
 public static class GL
 {
     static WndProc keep;
-    static WndProc bg;
 
     public class Result { public string vendor, renderer, version, error; public double mpix, fps; public int layers, w, h; public double sec; }
 
