@@ -164,7 +164,7 @@ public static class Ext
             // Only the rows up to one past the cursor hold output, so reading stops there. For
             // example, a 120x9000 buffer with the cursor on row 57 reads 59 rows, not 9000.
             int w = i.size.X, rows = Math.Min(i.size.Y, i.cursor.Y + 2);
-            var sb2 = new StringBuilder();
+            var text = new StringBuilder();
             // The buffer is read 40 rows at a time, so each call asks for at most w*40 characters,
             // for example 4800 at a width of 120.
             const int block = 40;
@@ -182,10 +182,10 @@ public static class Ext
                 {
                     int startIdx = line * w;
                     if (startIdx >= txt.Length) break;
-                    sb2.AppendLine(txt.Substring(startIdx, Math.Min(w, txt.Length - startIdx)).TrimEnd());
+                    text.AppendLine(txt.Substring(startIdx, Math.Min(w, txt.Length - startIdx)).TrimEnd());
                 }
             }
-            return sb2.ToString();
+            return text.ToString();
         }
         catch { return string.Empty; }
     }
@@ -471,14 +471,13 @@ public static class Ext
                 var outTxt = new StringBuilder();
                 var watch = Stopwatch.StartNew();
                 var p = Process.Start(psi);
-                var pq = p;
                 var thO = new Thread(delegate ()
                 {
-                    try { string l; while ((l = pq.StandardOutput.ReadLine()) != null) lock (outTxt) outTxt.AppendLine(l); } catch { }
+                    try { string l; while ((l = p.StandardOutput.ReadLine()) != null) lock (outTxt) outTxt.AppendLine(l); } catch { }
                 });
                 var thE = new Thread(delegate ()
                 {
-                    try { string l; while ((l = pq.StandardError.ReadLine()) != null) lock (outTxt) outTxt.AppendLine(l); } catch { }
+                    try { string l; while ((l = p.StandardError.ReadLine()) != null) lock (outTxt) outTxt.AppendLine(l); } catch { }
                 });
                 thO.IsBackground = true; thE.IsBackground = true;
                 thO.Start(); thE.Start();
@@ -580,8 +579,7 @@ public static class Ext
                 {
                     // The previous per-exe GPU preference is saved, so the finally block can
                     // restore it, or delete the value if none existed.
-                    object old = k.GetValue(exe);
-                    oldGpuPref = old as string;
+                    oldGpuPref = k.GetValue(exe) as string;
                     k.SetValue(exe, "GpuPreference=2;", RegistryValueKind.String);
                     preferApplied = true;
                 }
@@ -605,10 +603,9 @@ public static class Ext
                 {
                     smi = Process.Start(new ProcessStartInfo(smiExe, "--query-gpu=clocks.gr,clocks.mem,temperature.gpu,power.draw,utilization.gpu --format=csv,noheader,nounits -l 1")
                     { UseShellExecute = false, RedirectStandardOutput = true, CreateNoWindow = true });
-                    var sp = smi;
                     var th = new Thread(delegate ()
                     {
-                        try { string l; while ((l = sp.StandardOutput.ReadLine()) != null) lock (smiLines) smiLines.Add(l); } catch { }
+                        try { string l; while ((l = smi.StandardOutput.ReadLine()) != null) lock (smiLines) smiLines.Add(l); } catch { }
                     });
                     th.IsBackground = true;
                     th.Start();
@@ -671,14 +668,13 @@ public static class Ext
             var outTxt = new StringBuilder();
             if (gui)
             {
-                var pq = p;
                 var thO = new Thread(delegate ()
                 {
-                    try { string l; while ((l = pq.StandardOutput.ReadLine()) != null) lock (outTxt) outTxt.AppendLine(l); } catch { }
+                    try { string l; while ((l = p.StandardOutput.ReadLine()) != null) lock (outTxt) outTxt.AppendLine(l); } catch { }
                 });
                 var thE = new Thread(delegate ()
                 {
-                    try { string l; while ((l = pq.StandardError.ReadLine()) != null) lock (outTxt) outTxt.AppendLine(l); } catch { }
+                    try { string l; while ((l = p.StandardError.ReadLine()) != null) lock (outTxt) outTxt.AppendLine(l); } catch { }
                 });
                 thO.IsBackground = true; thE.IsBackground = true;
                 thO.Start(); thE.Start();
@@ -704,7 +700,7 @@ public static class Ext
             lock (outTxt) captured = outTxt.ToString();
 
             // friss fajlok a mappaban
-            string late = null;
+            string gpuCsv = null;
             try
             {
                 var files = new List<string>();
@@ -729,7 +725,7 @@ public static class Ext
                         // of being appended to the raw text.
                         if (Regex.IsMatch(Path.GetFileName(fp), @"gpu.*\.csv$", RegexOptions.IgnoreCase))
                         {
-                            late = Tail(txt, 8000);
+                            gpuCsv = Tail(txt, 8000);
                             continue;
                         }
                         captured += "\n--- " + Path.GetFileName(fp) + " ---\n" + Tail(txt, 2500);
@@ -738,27 +734,27 @@ public static class Ext
                 }
             }
             catch { }
-            res.GpuCsv = late;
+            res.GpuCsv = gpuCsv;
             res.Raw = Tail(captured, 6000);
 
-            Match scm = null;
+            Match scoreMatch = null;
             // The patterns run from strictest to loosest. The first pattern that matches at all
             // wins, and its last match is used, which is taken as the final summary line.
             foreach (var pat in new[] { @"score\s*[:=]\s*(\d{2,7})", @"(\d{2,7})\s*points", @"points?\s*[:=]\s*(\d{2,7})", @"(?:score|points?)\D{0,20}(\d{2,7})" })
             {
                 var mm = Regex.Matches(captured, pat, RegexOptions.IgnoreCase);
-                if (mm.Count > 0) { scm = mm[mm.Count - 1]; break; }
+                if (mm.Count > 0) { scoreMatch = mm[mm.Count - 1]; break; }
             }
             double d;
-            if (scm != null && double.TryParse(scm.Groups[1].Value, NumberStyles.Float, IC, out d)) res.Score = d;
+            if (scoreMatch != null && double.TryParse(scoreMatch.Groups[1].Value, NumberStyles.Float, IC, out d)) res.Score = d;
 
-            Match fpm = null;
+            Match fpsMatch = null;
             foreach (var pat in new[] { @"(?:avg|average)[^\d\n]{0,20}(\d+(?:[.,]\d+)?)", @"(\d+(?:[.,]\d+)?)\s*fps" })
             {
                 var mm = Regex.Matches(captured, pat, RegexOptions.IgnoreCase);
-                if (mm.Count > 0) { fpm = mm[mm.Count - 1]; break; }
+                if (mm.Count > 0) { fpsMatch = mm[mm.Count - 1]; break; }
             }
-            if (fpm != null && double.TryParse(fpm.Groups[1].Value.Replace(',', '.'), NumberStyles.Float, IC, out d)) res.Fps = d;
+            if (fpsMatch != null && double.TryParse(fpsMatch.Groups[1].Value.Replace(',', '.'), NumberStyles.Float, IC, out d)) res.Fps = d;
 
             lock (util)
             {
@@ -779,15 +775,15 @@ public static class Ext
                     int n = 0;
                     foreach (var line in smiLines)
                     {
-                        var p2 = line.Split(',');
+                        var fields = line.Split(',');
                         // nvidia-smi rows carry 5 fields in query order. Rows with fewer fields or
                         // any unparsable field, such as "[N/A]", are skipped. Each output row is
                         // [index, core clock, memory clock, temperature, power, utilization].
-                        if (p2.Length < 5) continue;
+                        if (fields.Length < 5) continue;
                         double[] v = new double[5];
                         bool ok = true;
                         for (int i = 0; i < 5; i++)
-                            if (!double.TryParse(p2[i].Trim(), NumberStyles.Float, IC, out v[i])) { ok = false; break; }
+                            if (!double.TryParse(fields[i].Trim(), NumberStyles.Float, IC, out v[i])) { ok = false; break; }
                         if (!ok) continue;
                         if (n++ > 0) sb.Append(',');
                         sb.Append('[').Append(n - 1).Append(',')
@@ -829,11 +825,11 @@ public static class Ext
 
     private static string NvSmi()
     {
-        string[] cs = new[] {
+        string[] paths = new[] {
             Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.System), "nvidia-smi.exe"),
             Path.Combine(Environment.GetEnvironmentVariable("ProgramFiles") ?? "", "NVIDIA Corporation\\NVSMI\\nvidia-smi.exe")
         };
-        foreach (var c in cs) if (File.Exists(c)) return c;
+        foreach (var c in paths) if (File.Exists(c)) return c;
         return null;
     }
 
